@@ -1,0 +1,17 @@
+using System;
+
+namespace ScoketClient
+{
+    class Program
+    {
+        static void Main(string[] args)
+        {
+            // Text sent once; the end marker is appended inside Send.
+            string msssage = "XXXX.com";
+            Client client = new Client();
+            client.Send("127.0.0.1", 8888, msssage);
+            // Keeps the console open until a key is pressed.
+            Console.ReadKey();
+            }
+        }
+}
