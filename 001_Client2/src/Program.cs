@@ -34,6 +34,7 @@ namespace Client2 {
             try {
                 var client = ar.AsyncState as Socket;
                 int length = client.EndReceive(ar);
+                if (length == 0) return;
                 // Encoding.Unicode is two bytes per character, matching the send side; one read
                 // may hold several messages run together or split mid-character.
                 string message = Encoding.Unicode.GetString(buffer, 0, length);

@@ -1,3 +1,4 @@
+using System;
 using System.Net.Sockets;
 
 namespace SocketServer
@@ -6,6 +7,8 @@ namespace SocketServer
     {
         static void Main(string[] args)
         {
+            var serverSocket = new ServerSocket();
+            serverSocket.Access("0.0.0.0", () => serverSocket.Receive(new Program().Receive));
             // 服务器始终在监听8888端口
             Server.Listen(8888);
         }
@@ -16,7 +19,7 @@ namespace SocketServer
         /// <param name="Msg">具体的消息</param>
         public void Receive(string Msg)
         {
-
+            Console.WriteLine("Receive：" + Msg);
         }
     }
 }

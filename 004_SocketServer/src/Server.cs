@@ -55,9 +55,9 @@ namespace SocketServer
                     Console.WriteLine("Receive：" + content);
                     byte[] data = AddEndMark("ok");
                     handler.BeginSend(data, 0, data.Length, SocketFlags.None, new AsyncCallback(EndSend), handler);
+                    sendDone.WaitOne();
                 }
                 receiveDone.Set();
-                sendDone.WaitOne();
             }
         }
         private static void EndSend(IAsyncResult ar)

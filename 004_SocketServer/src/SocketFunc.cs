@@ -47,7 +47,7 @@ namespace SocketServer
             communicateSocket.BeginReceive(msg, 0, msg.Length, SocketFlags.None, ar =>
             {
                 //Receive回调
-                communicateSocket.EndReceive(ar);
+                if (communicateSocket.EndReceive(ar) == 0) return;
                 ReceiveAction(Encoding.UTF8.GetString(msg).Trim(new char[] { '\0', ' ' }));
                 Receive(ReceiveAction);
             }, null);
