@@ -33,14 +33,18 @@ public class ScoketClientTests
         var client = new Client();
         var messages = new List<string>();
         client.SendCompleted += messages.Add;
-        var receive = Task.Run(() => client.Receive("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, ""));
-        using var peer = listener.AcceptTcpClient();
-        var stream = peer.GetStream();
-        stream.Write(Encoding.Default.GetBytes("hello "));
-        Thread.Sleep(100);
-        stream.Write(Encoding.Default.GetBytes("world 你好<EOF>"));
-        await receive.WaitAsync(TimeSpan.FromSeconds(5));
-        Assert.Equal(new[] { "hello world 你好" }, messages);
+        // A second Receive on the same client must wait for its own message.
+        for (int i = 0; i < 2; i++)
+        {
+            var receive = Task.Run(() => client.Receive("127.0.0.1", ((IPEndPoint)listener.LocalEndpoint).Port, ""));
+            using var peer = listener.AcceptTcpClient();
+            var stream = peer.GetStream();
+            stream.Write(Encoding.Default.GetBytes("hello "));
+            Thread.Sleep(100);
+            stream.Write(Encoding.Default.GetBytes("world 你好<EOF>"));
+            await receive.WaitAsync(TimeSpan.FromSeconds(5));
+        }
+        Assert.Equal(new[] { "hello world 你好", "hello world 你好" }, messages);
         listener.Stop();
     }
 }

@@ -19,6 +19,20 @@ public class SocketServerTests
         for (int i = 0; i < 5; i++) Connect(port).Dispose();
         Assert.Equal("ok<EOF>", Exchange(port, "XXXX.com"));
         Assert.Equal("ok<EOF>", Exchange(port, "second"));
+        using (var client = Connect(port))
+        {
+            client.GetStream().Write(Encoding.Default.GetBytes("hi"));
+            Thread.Sleep(500);
+            client.GetStream().Write(Encoding.Default.GetBytes("<EOF>"));
+            Assert.Equal("ok<EOF>", new StreamReader(client.GetStream()).ReadToEnd());
+        }
+        using (var client = Connect(port))
+        {
+            var stream = client.GetStream();
+            stream.Write(Encoding.Default.GetBytes("partial"));
+            client.Client.Shutdown(SocketShutdown.Send);
+            Assert.Equal("", new StreamReader(stream).ReadToEnd());
+        }
     }
 
     [Fact]
@@ -37,6 +51,12 @@ public class SocketServerTests
             byte[] answer = new byte[expected.Length];
             peer.GetStream().ReadExactly(answer);
             Assert.Equal(expected, answer);
+            byte[] split = Encoding.UTF8.GetBytes("  spaced  你");
+            peer.GetStream().Write(split, 0, split.Length - 1);
+            Assert.True(received.TryTake(out string first, 5000));
+            peer.GetStream().Write(split, split.Length - 1, 1);
+            Assert.True(received.TryTake(out string second, 5000));
+            Assert.Equal("  spaced  你", first + second);
         }
         Assert.False(received.TryTake(out _, 500));
     }

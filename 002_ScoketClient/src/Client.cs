@@ -81,6 +81,8 @@ namespace ScoketClient
         {
             //创建Socket对象
             Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            connectDone.Reset();
+            sendDone.Reset();
             //开始连接服务器
             clientSocket.BeginConnect(host, port, new AsyncCallback(EndConnect), clientSocket);
             // Blocks until EndConnect signals, so the send below only starts on a connected
@@ -104,6 +106,8 @@ namespace ScoketClient
         {
             //创建Socket对象
             Socket clientSocket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            connectDone.Reset();
+            receiveDone.Reset();
             //开始连接服务器
             clientSocket.BeginConnect(host, port, new AsyncCallback(EndConnect), clientSocket);
             connectDone.WaitOne();
@@ -149,6 +153,11 @@ namespace ScoketClient
             StateObject state = (StateObject)ar.AsyncState;
             Socket socket = state.workSocket;
             int read = socket.EndReceive(ar);
+            if (read == 0)
+            {
+                receiveDone.Set();
+                return;
+            }
             // Only the first read bytes of the shared buffer are new; the rest may hold bytes from
             // an earlier read.
             for (int i = 0; i < read; i++)
@@ -174,8 +183,8 @@ namespace ScoketClient
                         state.data.Count - endmark.Length);
                     OnSendCompleted(message);
                 }
-                // Releases Receive from its wait; set only once the marker is seen, so a peer that
-                // never sends it keeps Receive blocked.
+                // Releases Receive from its wait; set once the marker is seen, or above when the peer
+                // closes first, so a peer that stays open without it keeps Receive blocked.
                 receiveDone.Set();
             }
 
@@ -213,7 +222,7 @@ namespace ScoketClient
         /// </summary>
         private bool IsEnd(byte[] data)
         {
-            bool read = true;
+            bool read = data.Length >= endmark.Length;
             if (data.Length >= endmark.Length)
             {
                 for (int i = 0; i < endmark.Length; i++)

@@ -43,6 +43,12 @@ namespace SocketServer
             StateObject state = (StateObject)ar.AsyncState;
             Socket handler = state.workSocket;
             int read = handler.EndReceive(ar);
+            if (read == 0)
+            {
+                DestroySocket(handler);
+                receiveDone.Set();
+                return;
+            }
             for (int i = 0; i < read; i++)
                 state.data.Add(state.buffer[i]);
             if (!IsEnd(state.data.ToArray()))
@@ -86,7 +92,7 @@ namespace SocketServer
         }
         public static bool IsEnd(byte[] data)
         {
-            bool flag = true;
+            bool flag = data.Length >= endmark.Length;
             if (data.Length >= endmark.Length)
             {
                 for (int i = 0; i < endmark.Length; i++)

@@ -7,6 +7,7 @@ namespace SocketServer
     public abstract class SocketFunc
     {
         public Socket communicateSocket = null;
+        private Decoder decoder = Encoding.UTF8.GetDecoder();
 
         #region access存取网络函数
         /// <summary>
@@ -47,8 +48,11 @@ namespace SocketServer
             communicateSocket.BeginReceive(msg, 0, msg.Length, SocketFlags.None, ar =>
             {
                 //Receive回调
-                if (communicateSocket.EndReceive(ar) == 0) return;
-                ReceiveAction(Encoding.UTF8.GetString(msg).Trim(new char[] { '\0', ' ' }));
+                int read = communicateSocket.EndReceive(ar);
+                if (read == 0) return;
+                char[] chars = new char[decoder.GetCharCount(msg, 0, read)];
+                decoder.GetChars(msg, 0, read, chars, 0);
+                ReceiveAction(new string(chars));
                 Receive(ReceiveAction);
             }, null);
         }
