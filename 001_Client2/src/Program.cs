@@ -11,8 +11,8 @@ namespace Client2 {
             //准备工作：
             //建立socket，建立EndPoint，建立Connection，如果connect成功，需要一个循环来发送message，然后结束进程
             var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-            var ipEndPoint = IPAddress.Parse("127.0.0.1");
-            client.Connect(ipEndPoint, 4530);
+            var ipAddress = IPAddress.Parse("127.0.0.1");
+            client.Connect(ipAddress, 4530);
             Console.WriteLine("connect to the server");
             // The receive is started before any send so replies are caught as they arrive;
             // ReceiveMessage re-arms itself, sharing the single static buffer.

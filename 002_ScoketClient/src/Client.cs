@@ -222,7 +222,7 @@ namespace ScoketClient
         /// </summary>
         private bool IsEnd(byte[] data)
         {
-            bool read = data.Length >= endmark.Length;
+            bool isEnd = data.Length >= endmark.Length;
             if (data.Length >= endmark.Length)
             {
                 for (int i = 0; i < endmark.Length; i++)
@@ -232,12 +232,12 @@ namespace ScoketClient
                     // match.
                     if (data[data.Length - 1 - i] != endmark[endmark.Length - 1 - i])
                     {
-                        read = false;
+                        isEnd = false;
                         break;
                     }
                 }
             }
-            return read;
+            return isEnd;
         }
 
 

@@ -92,19 +92,19 @@ namespace SocketServer
         }
         public static bool IsEnd(byte[] data)
         {
-            bool flag = data.Length >= endmark.Length;
+            bool isEnd = data.Length >= endmark.Length;
             if (data.Length >= endmark.Length)
             {
                 for (int i = 0; i < endmark.Length; i++)
                 {
                     if (data[data.Length - 1 - i] != endmark[endmark.Length - 1 - i])
                     {
-                        flag = false;
+                        isEnd = false;
                         break;
                     }
                 }
             }
-            return flag;
+            return isEnd;
         }
     }
 }
