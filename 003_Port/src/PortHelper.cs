@@ -16,7 +16,7 @@ namespace Port
         {
             // Availability means only that a TCP bind on all IPv4 interfaces succeeds right now;
             // the port can be taken again before the caller uses it.
-            System.Net.Sockets.Socket socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
+            Socket socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.IP);
             var isAvaliable = false;
             try
             {
